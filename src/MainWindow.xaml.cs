@@ -15,7 +15,7 @@ namespace RDPSign
     public partial class MainWindow : Window
     {
         private Process process;
-        private StoreLocation storeLocation;
+        private StoreLocation storeLocation = StoreLocation.CurrentUser;
         private StoreName storeName;
         private int failedCount;
         private string[] files;
@@ -79,14 +79,14 @@ namespace RDPSign
         {
             try
             {
-                // The drop data is null when it is not a file list, and the loop then throws.
-                files = e.Data.GetData(System.Windows.DataFormats.FileDrop, false) as string[];
+                // A drop that is not a file list adds nothing.
+                files = e.Data.GetData(System.Windows.DataFormats.FileDrop, false) as string[] ?? new string[0];
 
                 foreach (var file in files)
                 {
-                    // Only the text after the last dot is compared, case-sensitively, so
-                    // "file.RDP" and names without a dot are ignored.
-                    if (file.Split('.').Last() == "rdp")
+                    // Only the text after the last dot is compared, ignoring case, so
+                    // "file.RDP" is taken and names without a dot are ignored.
+                    if (file.Split('.').Last().Equals("rdp", StringComparison.OrdinalIgnoreCase))
                         lst_Files.Items.Add(file);
                 }
             }
@@ -142,12 +142,8 @@ namespace RDPSign
             if (cbx_Certificates.SelectedIndex == -1)
                 return;
 
-            // Cert Details Window
-            CertDetails certWindow = new CertDetails();
-
-            // Reuses an already open details window; if none is open this is null and the call
-            // below throws.
-            certWindow = Application.Current.Windows.Cast<Window>().FirstOrDefault(window => window is CertDetails) as CertDetails;
+            // Cert Details Window: an open details window is reused, else a new one is made.
+            CertDetails certWindow = Application.Current.Windows.Cast<Window>().FirstOrDefault(window => window is CertDetails) as CertDetails ?? new CertDetails();
 
             /*certificate*/
             X509Store store = new X509Store(storeName, storeLocation);
@@ -288,8 +284,8 @@ namespace RDPSign
             if (cbx_Sub_CertStores.SelectedIndex == -1)
                 return;
 
-            // storeLocation keeps its default until a location is picked, so a store chosen first
-            // is opened at that default location.
+            // storeLocation starts as CurrentUser until a location is picked, so a store chosen
+            // first is opened there.
             storeName = (StoreName)cbx_Sub_CertStores.SelectedValue;
 
             PopulateCertificates(storeName, storeLocation);
