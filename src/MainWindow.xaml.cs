@@ -118,6 +118,10 @@ namespace RDPSign
 
                 throw;
             }
+            finally
+            {
+                store.Close();
+            }
         }
 
         #region Methods
@@ -167,6 +171,10 @@ namespace RDPSign
 
                 throw;
             }
+            finally
+            {
+                store.Close();
+            }
         }
 
         private void btn_Sign_Click(object sender, RoutedEventArgs e)
@@ -205,6 +213,10 @@ namespace RDPSign
             {
                 throw;
             }
+            finally
+            {
+                store.Close();
+            }
 
             foreach (string file in lst_Files.Items)
             {
@@ -229,6 +241,7 @@ namespace RDPSign
                     // output pipe cannot stall rdpsign.exe while this thread waits on it.
                     string result = process.StandardOutput.ReadToEnd();
                     process.WaitForExit();
+                    process.Dispose();
 
                     // Success is judged only by this text appearing in rdpsign's output, not by
                     // its exit code, so any other wording counts as a failure.
