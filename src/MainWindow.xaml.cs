@@ -188,7 +188,7 @@ namespace RDPSign
 
             // Stays empty if no certificate in the store matches the selected entry, and rdpsign
             // is then still run with an empty /sha1 value.
-            string thumbpint = "";
+            string thumbprint = "";
 
             // Clear Rsults
             lst_Results.Items.Clear();
@@ -205,7 +205,7 @@ namespace RDPSign
                     // PopulateCertificates put in the list, so both formats must stay identical.
                     if ((cert.Subject + " : " + cert.SerialNumber).ToString() == cbx_Certificates.SelectedValue.ToString())
                     {
-                        thumbpint = cert.Thumbprint;
+                        thumbprint = cert.Thumbprint;
                     }
                 }
             }
@@ -224,7 +224,7 @@ namespace RDPSign
                 {
                     // The file path is quoted so paths with spaces stay one argument; the
                     // thumbprint is passed after /sha1 to pick the signing certificate.
-                    string sArgument = String.Format("/sha1 {0} \"{1}\"", thumbpint, file);
+                    string sArgument = String.Format("/sha1 {0} \"{1}\"", thumbprint, file);
                     process = new Process();
                     ProcessStartInfo startInfo = new ProcessStartInfo();
                     startInfo.CreateNoWindow = true;
@@ -311,9 +311,9 @@ namespace RDPSign
         private void ShowResponse(string result, string colour)
         {
             // colour must be a string ColorConverter accepts, such as "#FFD43838" in ARGB hex.
-            Color red = (Color)ColorConverter.ConvertFromString(colour);
+            Color color = (Color)ColorConverter.ConvertFromString(colour);
 
-            lbl_ResponseText.Background = new SolidColorBrush(red);
+            lbl_ResponseText.Background = new SolidColorBrush(color);
             lbl_ResponseText.Content = result;
             stkpnl_Response.Visibility = System.Windows.Visibility.Visible;
         }
