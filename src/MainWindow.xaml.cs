@@ -110,7 +110,7 @@ namespace RDPSign
                 {
                     // This text is the only link back to the certificate; the Details and Sign
                     // buttons rebuild it to find the matching certificate in the store.
-                    cbx_Certificates.Items.Add((cert.Subject + " : " + cert.SerialNumber).ToString());
+                    cbx_Certificates.Items.Add(cert.Subject + " : " + cert.SerialNumber);
                 }
             }
             catch (Exception)
@@ -135,8 +135,7 @@ namespace RDPSign
 
             if (oDialog.ShowDialog() == true)
             {
-                string[] f = oDialog.FileNames;
-                foreach (var item in f)
+                foreach (var item in oDialog.FileNames)
                     lst_Files.Items.Add(item);
             }
         }
@@ -159,7 +158,7 @@ namespace RDPSign
                 {
                     // Every matching certificate is shown in the same details window, so duplicate
                     // subject and serial pairs show whichever matches last.
-                    if ((cert.Subject + " : " + cert.SerialNumber).ToString() == cbx_Certificates.SelectedValue.ToString())
+                    if (cert.Subject + " : " + cert.SerialNumber == cbx_Certificates.SelectedValue.ToString())
                     {
                         certWindow.PopulateCertDetails(cert);
                         certWindow.Show();
@@ -203,7 +202,7 @@ namespace RDPSign
                 {
                     // A certificate is matched by the same "Subject : SerialNumber" text that
                     // PopulateCertificates put in the list, so both formats must stay identical.
-                    if ((cert.Subject + " : " + cert.SerialNumber).ToString() == cbx_Certificates.SelectedValue.ToString())
+                    if (cert.Subject + " : " + cert.SerialNumber == cbx_Certificates.SelectedValue.ToString())
                     {
                         thumbprint = cert.Thumbprint;
                     }
